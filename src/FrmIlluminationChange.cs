@@ -53,14 +53,6 @@ namespace Sample
         private static extern unsafe int IM_IlluminationChange(byte* Src, byte* Mask, byte* Dest, int Width, int Height, int Stride, int StrideM, float Alpha, float Beta);
 
         /// <summary>
-        /// 取消
-        /// </summary>
-        void btnCancel_Click(object sender, EventArgs e)
-        {
-            PicBack.Image = (Bitmap)(PicClone.Image.Clone());
-        }
-
-        /// <summary>
         /// 选择蒙版图像
         /// </summary>
         void CmdMask_Click(object sender, EventArgs e)
@@ -268,7 +260,6 @@ namespace Sample
             this.btnCancel.TabIndex = 24;
             this.btnCancel.Text = "取消";
             this.btnCancel.UseVisualStyleBackColor = true;
-            this.btnCancel.Click += new EventHandler(this.btnCancel_Click);
             // 
             // btnOk
             // 

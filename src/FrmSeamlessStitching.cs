@@ -137,11 +137,6 @@ namespace Sample
             PicClone.Image = (Bitmap)PicBack.Image.Clone();
         }
 
-        private void btnCancel_Click(object sender, EventArgs e)
-        {
-            PicBack.Image = (Bitmap)PicClone.Image.Clone();
-        }
-
         private void CmdMask_Click(object sender, EventArgs e)
         {
             OpenFileDialog OpenFileDlg = new OpenFileDialog();
@@ -260,7 +255,6 @@ namespace Sample
             this.btnCancel.TabIndex = 24;
             this.btnCancel.Text = "取消";
             this.btnCancel.UseVisualStyleBackColor = true;
-            this.btnCancel.Click += new System.EventHandler(this.btnCancel_Click);
             // 
             // btnOk
             // 
