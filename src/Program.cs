@@ -27,7 +27,6 @@ namespace Sample
             FrmMain.Controls.Add(MnuMain);
             FrmMain.MainMenuStrip = MnuMain;
             FrmMain.ClientSize = new Size(1024, 768);
-            FrmMain.Text = args[0];
             Application.Run(FrmMain);
         }
     }

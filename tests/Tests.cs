@@ -38,7 +38,7 @@ namespace Sample
         }
 
         [Fact]
-        public void IlluminationChangesTheMaskedPartAndClosingPutsTheOriginalBack()
+        public void IlluminationChangesTheMaskedPartAndCancelPutsTheOriginalBack()
         {
             PictureBox PicBack = new PictureBox();
             PicBack.Image = Textured(96, 96, PixelFormat.Format24bppRgb, 60);
@@ -65,8 +65,8 @@ namespace Sample
             Assert.True(ContrastAfter * 2 < ContrastBefore, ContrastAfter + " against " + ContrastBefore);
             Assert.True(Outside < 64 * 4, "outside " + Outside);
 
-            Frm.Show();
-            Frm.Close();
+            Frm.Shown += (sender, e) => ((Button)Member(Frm, "btnCancel")).PerformClick();
+            Frm.ShowDialog();
             AssertSame(Original, (Bitmap)PicBack.Image);
         }
 
