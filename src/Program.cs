@@ -25,7 +25,6 @@ namespace Sample
             MnuMain.Items.Add("无缝拼接", null, (sender, e) => new FrmSeamlessStitching(PicBack).ShowDialog());
             FrmMain.Controls.Add(PnlBack);
             FrmMain.Controls.Add(MnuMain);
-            FrmMain.MainMenuStrip = MnuMain;
             FrmMain.ClientSize = new Size(1024, 768);
             Application.Run(FrmMain);
         }

@@ -16,7 +16,7 @@ static cv::Mat ToBgr(const cv::Mat &Src)
     cv::Mat Bgr;
     if (Src.channels() == 1) cv::cvtColor(Src, Bgr, cv::COLOR_GRAY2BGR);
     else if (Src.channels() == 4) cv::cvtColor(Src, Bgr, cv::COLOR_BGRA2BGR);
-    else Bgr = Src.clone();
+    else Bgr = Src;
     return Bgr;
 }
 
