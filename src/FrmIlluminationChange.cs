@@ -64,16 +64,20 @@ namespace Sample
                 Bitmap Bmp = (Bitmap)Bitmap.FromFile(ofd.FileName);
                 if(PicBack.Image != null)
                 {
-                    // The size check runs only when PicBack has an image, and the rejected bitmap
-                    // is not disposed before the return.
+                    // The size check runs only when PicBack has an image; a rejected bitmap and
+                    // the dialog are disposed before the return.
                     if(Bmp.Width!= PicBack.Image.Width || Bmp.Height != PicBack.Image.Height)
                     {
                         MessageBox.Show("蒙版图像的大小必须和前景图像一致.");
+                        Bmp.Dispose();
+                        ofd.Dispose();
                         return;
                     }
                 }
                 // A bitmap that is already 8bpp with a 256-entry grey ramp is used as it is. Any
                 // other bitmap is converted to that form and the loaded bitmap is then freed.
+                // The previous mask is freed as well.
+                if (PicMask.Image != null) PicMask.Image.Dispose();
                 if (IsGrayBitmap(Bmp) == true)
                 {
                     PicMask.Image = Bmp;

@@ -108,7 +108,11 @@ namespace Sample
                 BitmapDest.UnlockBits(BitmapDataDest);
 
                 this.Text = "处理用时：" + MyStopwatch.ElapsedMilliseconds.ToString() + "ms";
+                // The image it replaces, the previous preview or at first the caller's picture
+                // (PicClone holds its copy), is freed once the new one is shown.
+                Image Previous = PicBack.Image;
                 PicBack.Image = BitmapDest;
+                Previous.Dispose();
             }
         }
 
@@ -145,16 +149,18 @@ namespace Sample
             {
                 Bitmap BitMap = (Bitmap)Image.FromFile(OpenFileDlg.FileName);
                 // The result takes the original's pixel format, so a second picture in another
-                // format is refused and the previous one stays.
+                // format is refused and freed, and the previous one and its path stay.
                 if (BitMap.PixelFormat != PicBack.Image.PixelFormat)
                 {
                     MessageBox.Show("拼接图和原始图格式必须一致.");
+                    BitMap.Dispose();
                 }
                 else
                 {
+                    if (PicStitching.Image != null) PicStitching.Image.Dispose();
                     PicStitching.Image = BitMap;
+                    TxtPath.Text = OpenFileDlg.FileName;
                 }
-                TxtPath.Text = OpenFileDlg.FileName;
                 UpdateImage();
             }
 
