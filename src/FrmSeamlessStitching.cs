@@ -21,7 +21,7 @@ namespace Sample
         private Panel panel1;
         private Label label3;
         private GroupBox groupBox1;
-        private Button CmdMask;
+        private Button CmdStitching;
         private TextBox TxtPath;
         private Label label7;
         private PictureBox PicStitching;
@@ -116,14 +116,14 @@ namespace Sample
             }
         }
 
-        private void Alpha_Scroll(object sender, EventArgs e)
+        private void Offset_Scroll(object sender, EventArgs e)
         {
             // Dragging changes the number box, and its ValueChanged handler then redraws the
             // preview.
             OffsetUpDown.Value = Offset.Value;
         }
 
-        private void Alpha_MouseUp(object sender, MouseEventArgs e)
+        private void Offset_MouseUp(object sender, MouseEventArgs e)
         {
             UpdateImage();
         }
@@ -141,7 +141,7 @@ namespace Sample
             PicClone.Image = (Bitmap)PicBack.Image.Clone();
         }
 
-        private void CmdMask_Click(object sender, EventArgs e)
+        private void CmdStitching_Click(object sender, EventArgs e)
         {
             OpenFileDialog OpenFileDlg = new OpenFileDialog();
             OpenFileDlg.RestoreDirectory = true;
@@ -167,7 +167,7 @@ namespace Sample
             OpenFileDlg.Dispose();
         }
 
-        private void FrmIlluminationChange_FormClosing(object sender, FormClosingEventArgs e)
+        private void FrmSeamlessStitching_FormClosing(object sender, FormClosingEventArgs e)
         {
             // Any close other than OK, including the title-bar close, puts the original back.
             if (this.DialogResult != DialogResult.OK)
@@ -238,7 +238,7 @@ namespace Sample
             this.PicStitching = new System.Windows.Forms.PictureBox();
             this.label3 = new System.Windows.Forms.Label();
             this.groupBox1 = new System.Windows.Forms.GroupBox();
-            this.CmdMask = new System.Windows.Forms.Button();
+            this.CmdStitching = new System.Windows.Forms.Button();
             this.TxtPath = new System.Windows.Forms.TextBox();
             this.label7 = new System.Windows.Forms.Label();
             this.label5 = new System.Windows.Forms.Label();
@@ -324,8 +324,8 @@ namespace Sample
             this.Offset.Size = new System.Drawing.Size(381, 26);
             this.Offset.TabIndex = 3;
             this.Offset.TickFrequency = 0;
-            this.Offset.Scroll += new System.EventHandler(this.Alpha_Scroll);
-            this.Offset.MouseUp += new System.Windows.Forms.MouseEventHandler(this.Alpha_MouseUp);
+            this.Offset.Scroll += new System.EventHandler(this.Offset_Scroll);
+            this.Offset.MouseUp += new System.Windows.Forms.MouseEventHandler(this.Offset_MouseUp);
             // 
             // Label1
             // 
@@ -367,7 +367,7 @@ namespace Sample
             // 
             // groupBox1
             // 
-            this.groupBox1.Controls.Add(this.CmdMask);
+            this.groupBox1.Controls.Add(this.CmdStitching);
             this.groupBox1.Controls.Add(this.TxtPath);
             this.groupBox1.Controls.Add(this.label7);
             this.groupBox1.Location = new System.Drawing.Point(417, 21);
@@ -377,15 +377,15 @@ namespace Sample
             this.groupBox1.TabStop = false;
             this.groupBox1.Text = "图像拼接";
             // 
-            // CmdMask
+            // CmdStitching
             // 
-            this.CmdMask.Location = new System.Drawing.Point(334, 50);
-            this.CmdMask.Name = "CmdMask";
-            this.CmdMask.Size = new System.Drawing.Size(55, 27);
-            this.CmdMask.TabIndex = 26;
-            this.CmdMask.Text = "选择";
-            this.CmdMask.UseVisualStyleBackColor = true;
-            this.CmdMask.Click += new System.EventHandler(this.CmdMask_Click);
+            this.CmdStitching.Location = new System.Drawing.Point(334, 50);
+            this.CmdStitching.Name = "CmdStitching";
+            this.CmdStitching.Size = new System.Drawing.Size(55, 27);
+            this.CmdStitching.TabIndex = 26;
+            this.CmdStitching.Text = "选择";
+            this.CmdStitching.UseVisualStyleBackColor = true;
+            this.CmdStitching.Click += new System.EventHandler(this.CmdStitching_Click);
             // 
             // TxtPath
             // 
@@ -461,7 +461,7 @@ namespace Sample
             this.Name = "FrmSeamlessStitching";
             this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
             this.Text = "局部亮度改变";
-            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.FrmIlluminationChange_FormClosing);
+            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.FrmSeamlessStitching_FormClosing);
             this.Load += new System.EventHandler(this.FrmSeamlessStitching_Load);
             this.groupBox.ResumeLayout(false);
             this.groupBox.PerformLayout();
