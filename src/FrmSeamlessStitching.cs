@@ -46,16 +46,15 @@ namespace Sample
             // Nothing is previewed until a second picture has been loaded.
             if (PicStitching.Image != null)
             {
-                Bitmap BitmapSrc2 = (Bitmap)PicClone.Image;
-                Bitmap BitmapSrc1 = (Bitmap)PicStitching.Image;
+                Bitmap BitmapSrc1 = (Bitmap)PicClone.Image;
+                Bitmap BitmapSrc2 = (Bitmap)PicStitching.Image;
 
-                // The original image (kept in PicClone) is locked as the first source and the
-                // loaded picture as the second, so the BitmapData names run opposite to the Bitmap
-                // names.
-                BitmapData BitmapDataSrc1 = BitmapSrc2.LockBits(new Rectangle(0, 0, BitmapSrc2.Width, BitmapSrc2.Height),
-                                                                                     ImageLockMode.ReadWrite, BitmapSrc2.PixelFormat);
-                BitmapData BitmapDataSrc2 = BitmapSrc1.LockBits(new Rectangle(0, 0, BitmapSrc1.Width, BitmapSrc1.Height),
+                // The original image (kept in PicClone) is the first source and the loaded
+                // picture the second.
+                BitmapData BitmapDataSrc1 = BitmapSrc1.LockBits(new Rectangle(0, 0, BitmapSrc1.Width, BitmapSrc1.Height),
                                                                                      ImageLockMode.ReadWrite, BitmapSrc1.PixelFormat);
+                BitmapData BitmapDataSrc2 = BitmapSrc2.LockBits(new Rectangle(0, 0, BitmapSrc2.Width, BitmapSrc2.Height),
+                                                                                     ImageLockMode.ReadWrite, BitmapSrc2.PixelFormat);
                 Stopwatch MyStopwatch = new Stopwatch();
 
                 Bitmap BitmapDest;
@@ -103,8 +102,8 @@ namespace Sample
 
                 // All three bitmaps must be unlocked before the result is shown, because a locked
                 // bitmap cannot be drawn.
-                BitmapSrc2.UnlockBits(BitmapDataSrc1);
-                BitmapSrc1.UnlockBits(BitmapDataSrc2);
+                BitmapSrc1.UnlockBits(BitmapDataSrc1);
+                BitmapSrc2.UnlockBits(BitmapDataSrc2);
                 BitmapDest.UnlockBits(BitmapDataDest);
 
                 this.Text = "处理用时：" + MyStopwatch.ElapsedMilliseconds.ToString() + "ms";
